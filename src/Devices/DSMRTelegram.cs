@@ -186,7 +186,8 @@ namespace SOLNOTEC.Devices
             }
 
             // Maps a channel prefix (the OBIS text before ":") to the first value of that
-            // channel's ".24.2" line; it is read only by the gas selection after the loop.
+            // channel's "24.1.0" device type line; it is read only by the gas selection after the
+            // loop.
             var exportObis = new Dictionary<string, string>();
             // Maps a channel prefix to the m3 reading found on that channel; a later line of the
             // same channel overwrites an earlier one.
@@ -222,7 +223,7 @@ namespace SOLNOTEC.Devices
                 var value = groups[0];
 
                 // Each matched case ends with continue, so only OBIS codes not listed here reach
-                // the ".24.2" and gas checks.
+                // the "24.1.0" and gas checks.
                 switch (obis)
                 {
                     case "1-3:0.2.8":
@@ -304,7 +305,7 @@ namespace SOLNOTEC.Devices
 
                 // Keyed by the text before ":", the same key the gas candidates use, so the two
                 // can be matched after the loop.
-                if (obis.StartsWith("0-") && obis.EndsWith(".24.2"))
+                if (obis.StartsWith("0-") && obis.EndsWith(":24.1.0"))
                 {
                     exportObis[obis.Substring(0, obis.IndexOf(':'))] = value;
 
@@ -313,7 +314,7 @@ namespace SOLNOTEC.Devices
 
                 // The reading is taken from the second group; it must parse as a number and its
                 // text must contain "m3" in any letter case, e.g. "00123.456*m3" gives 123.456.
-                if (obis.StartsWith("0-") && (obis.EndsWith(".0.0") || obis.EndsWith(".1.0")) && groups.Count >= 2)
+                if (obis.StartsWith("0-") && (obis.EndsWith(":24.2.1") || obis.EndsWith(":24.2.3")) && groups.Count >= 2)
                 {
                     var gasM3 = ParseNumber(groups[1]);
 
@@ -336,7 +337,7 @@ namespace SOLNOTEC.Devices
             {
                 string channelHex;
 
-                // A candidate whose channel has no ".24.2" entry is accepted; one with an entry is
+                // A candidate whose channel has no "24.1.0" entry is accepted; one with an entry is
                 // accepted only if that value parses to 3. An unparseable value is null, which is
                 // not 3, so that candidate is skipped.
                 if (exportObis.TryGetValue(candidate.Key, out channelHex))

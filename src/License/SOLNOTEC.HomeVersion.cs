@@ -95,9 +95,8 @@ namespace SOLNOTEC.License {
                     return;
                 }
 
-                // Groups 2 and 3 are the second and third numbers of the match and group 1 the
-                // first; a number too large for int throws and is reported through onException as
-                // "global".
+                // Group 1 is the whole version and groups 2 and 3 its first and second numbers; a
+                // number too large for int throws and is reported through onException as "global".
                 _major = int.Parse(m.Groups[2].Value);
                 _minor = int.Parse(m.Groups[3].Value);
 
@@ -115,7 +114,7 @@ namespace SOLNOTEC.License {
             // Tries "CCS" first and uses "CEN" only if that fails; a null reply is matched as
             // empty text and yields a failed match.
             foreach (var aName in new string[] { "CCS", "CEN" }) {
-                m = Regex.Match(a ?? String.Empty, Regex.Escape(aName) + @" e.g. (\d+)\.(\d+)\.(\d+)\.(\d+) [a-zA-Z]+");
+                m = Regex.Match(a ?? String.Empty, Regex.Escape(aName) + @" e.g. ((\d+)\.(\d+)\.\d+\.\d+) [a-zA-Z]+");
 
                 if (m.Success) {
                     break;

@@ -269,8 +269,7 @@ namespace SOLNOTEC.License {
         }
 
         void DisplayMessage(string m) {
-            // The message follows "driver v" directly.
-            CrestronConsole.PrintLine(_module + ": driver v" + m);
+            CrestronConsole.PrintLine(_module + ": driver v" + driverVersion + " " + m);
         }
     }
 }
