@@ -9,7 +9,7 @@ using Xunit;
 
 public class DSMRTests
 {
-    static bool waitFor(Func<bool> done, int seconds = 10)
+    internal static bool waitFor(Func<bool> done, int seconds = 10)
     {
         for (var i = 0; i < seconds * 10 && !done(); i++)
             Thread.Sleep(100);

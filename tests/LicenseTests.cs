@@ -1,19 +1,13 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Threading;
 using SOLNOTEC.Devices;
 using SOLNOTEC.License;
 using Xunit;
 
 public class LicenseTests
 {
-    static bool waitFor(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++)
-            Thread.Sleep(100);
-        return done();
-    }
+    static bool waitFor(Func<bool> done) => DSMRTests.waitFor(done);
 
     static string flagFolder()
     {
