@@ -37,12 +37,13 @@ public class DSMRTests
             meter.Send(DSMRMeterStandIn.Telegram(1.193, 1200.0));
             Assert.True(waitFor(() => dsmr.Gas != null));
             meter.Send(DSMRMeterStandIn.Telegram(2.5, 1200.35));
-            Assert.True(waitFor(() => dsmr.GridImport.powerMeter.power == 2500));
+            Assert.True(waitFor(() => { lock (events) return events.Contains("update gridImport True"); }));
 
+            string[] seen;
             lock (events)
-                Assert.Equal(new[] { "gridImport", "gridExport", "phase1", "phase2", "phase3", "gas" },
-                    events.Where(e => e.StartsWith("add ")).Select(e => e.Substring(4)));
-            Assert.Contains("update gridImport True", events);
+                seen = events.ToArray();
+            Assert.Equal(new[] { "gridImport", "gridExport", "phase1", "phase2", "phase3", "gas" },
+                seen.Where(e => e.StartsWith("add ")).Select(e => e.Substring(4)));
             Assert.Equal(0.35, dsmr.Gas.gasMeter.usageToday, 3);
             Assert.Equal(2500, dsmr.Phases[0].powerMeter.power);
             Assert.Equal(1334.75, dsmr.GridImport.powerMeter.energy);
@@ -78,10 +79,8 @@ public class DSMRTests
         {
             meter.Send(DSMRMeterStandIn.Telegram(1, 1));
             Assert.True(waitFor(() => dsmr.isOnline));
-            Assert.True(waitFor(() => !dsmr.isOnline, 40));
-            Assert.False(dsmr.Gas.isAvailable);
-            lock (events)
-                Assert.Contains("update gas False", events);
+            Assert.True(waitFor(() => { lock (events) return events.Contains("update gas False"); }, 40));
+            Assert.False(dsmr.isOnline || dsmr.Gas.isAvailable);
             dsmr.Dispose();
         }
     }

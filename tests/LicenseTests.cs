@@ -48,13 +48,13 @@ public class LicenseTests
 
             var device = Path.Combine(folder, assembly.GetName().Name);
             File.WriteAllText(device, string.Empty);
-            Assert.True(waitFor(() => debug.isOn));
+            Assert.True(waitFor(() => changes.Count == 1));
             debug.Log("while on");
             File.Delete(device);
-            Assert.True(waitFor(() => !debug.isOn));
+            Assert.True(waitFor(() => changes.Count == 2));
 
             File.WriteAllText(Path.Combine(folder, "all"), string.Empty);
-            Assert.True(waitFor(() => debug.isOn));
+            Assert.True(waitFor(() => changes.Count == 3));
             Assert.Equal(new[] { true, false, true }, changes);
             Assert.Equal(new[] { "while on" }, logged);
         }
