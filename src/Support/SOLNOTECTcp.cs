@@ -137,7 +137,8 @@ namespace SOLNOTEC.Support
                     }
                     catch (Exception ex)
                     {
-                        if (!token.IsCancellationRequested)
+                        // A link dropped by the heartbeat is no fault.
+                        if (!token.IsCancellationRequested && (!connected || m_client == client))
                             onException?.Invoke("SOLNOTECTcp.run", ex);
                     }
                 }
