@@ -33,15 +33,16 @@ static class Program
         var assembly = typeof(CPLLCDSMR).Assembly;
         using (var debug = new SOLNOTECDebugSwitch(assembly, "DSMR", false))
         {
-            debug.onChanged = on => Console.WriteLine("debug onChanged: " + on);
+            var changes = 0;
+            debug.onChanged = on => { changes++; Console.WriteLine("debug onChanged: " + on); };
             debug.onException = (m, e) => Console.WriteLine($"debug onException: {m} {e.Message}");
             debug.Start();
             var flag = Path.Combine(Environment.GetEnvironmentVariable("SOLNOTEC_FLAGS") ?? Path.Combine(AppContext.BaseDirectory, "flags"), "debug-switch", assembly.GetName().Name);
             File.WriteAllText(flag, string.Empty);
-            waitFor(() => debug.isOn, 10);
+            waitFor(() => changes == 1, 10);
             debug.Log("a message while on");
             File.Delete(flag);
-            waitFor(() => !debug.isOn, 10);
+            waitFor(() => changes == 2, 10);
         }
 
         // interlock list
