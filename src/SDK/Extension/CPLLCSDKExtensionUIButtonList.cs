@@ -1,6 +1,6 @@
 /*
- * Lists of buttons on a panel. A button list holds up to number entries; an interlock list also
- * keeps one entry at a time current, chosen by setMode.
+ * Lists of buttons on a panel, each sized for number entries; an interlock list holds its entries
+ * and keeps one of them at a time current, chosen by setMode.
  */
 namespace SOLNOTEC.SDK.Extension
 {
@@ -13,11 +13,6 @@ namespace SOLNOTEC.SDK.Extension
         public int coverType { get; }
         public string Item { get; }
         public int Number { get; }
-
-        /// <summary>
-        /// The entries, at most Number.
-        /// </summary>
-        protected readonly List<string> m_entries = new List<string>();
 
         public CPLLCSDKExtensionUIButtonList( BasicTriList panel, int coverType, string item, int number )
         {
@@ -34,6 +29,11 @@ namespace SOLNOTEC.SDK.Extension
         /// The first join of the list on the panel.
         /// </summary>
         public int joinOffset { get; }
+
+        /// <summary>
+        /// The entries, at most Number.
+        /// </summary>
+        private readonly List<string> m_entries = new List<string>();
 
         public string Current { get; private set; } = string.Empty;
 
