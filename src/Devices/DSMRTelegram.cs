@@ -188,7 +188,7 @@ namespace SOLNOTEC.Devices
             // Maps a channel prefix (the OBIS text before ":") to the first value of that
             // channel's "24.1.0" device type line; it is read only by the gas selection after the
             // loop.
-            var exportObis = new Dictionary<string, string>();
+            var deviceTypes = new Dictionary<string, string>();
             // Maps a channel prefix to the m3 reading found on that channel; a later line of the
             // same channel overwrites an earlier one.
             var gasCandidates = new Dictionary<string, double>();
@@ -307,7 +307,7 @@ namespace SOLNOTEC.Devices
                 // can be matched after the loop.
                 if (obis.StartsWith("0-") && obis.EndsWith(":24.1.0"))
                 {
-                    exportObis[obis.Substring(0, obis.IndexOf(':'))] = value;
+                    deviceTypes[obis.Substring(0, obis.IndexOf(':'))] = value;
 
                     continue;
                 }
@@ -326,25 +326,25 @@ namespace SOLNOTEC.Devices
             }
 
             // Tariff sums take precedence over the single total register.
-            telegram.ImportKWh = Some(importT1, importT2) ?? importTotal;
-            // Some returns null only when both tariff registers are missing; e.g. T1 100.5 with T2
+            telegram.ImportKWh = Sum(importT1, importT2) ?? importTotal;
+            // Sum returns null only when both tariff registers are missing; e.g. T1 100.5 with T2
             // absent gives 100.5 even if a total of 150.0 was sent, and the same holds for the
             // import line above.
-            telegram.ExportKWh = Some(exportT1, exportT2) ?? exportTotal;
+            telegram.ExportKWh = Sum(exportT1, exportT2) ?? exportTotal;
 
             // Gas: the first candidate whose channel reports device type 3, or that has no device type listed.
             foreach (var candidate in gasCandidates)
             {
-                string channelHex;
+                string deviceTypeText;
 
                 // A candidate whose channel has no "24.1.0" entry is accepted; one with an entry is
                 // accepted only if that value parses to 3. An unparseable value is null, which is
                 // not 3, so that candidate is skipped.
-                if (exportObis.TryGetValue(candidate.Key, out channelHex))
+                if (deviceTypes.TryGetValue(candidate.Key, out deviceTypeText))
                 {
-                    var channel = ParseNumber(channelHex);
+                    var deviceType = ParseNumber(deviceTypeText);
 
-                    if (channel != 3)
+                    if (deviceType != 3)
                     {
                         continue;
                     }
@@ -420,7 +420,7 @@ namespace SOLNOTEC.Devices
         /// Adds two optional values, treating a missing one as 0, and returns null only when both
         /// are missing; e.g. (2.5, null) gives 2.5 and (null, null) gives null.
         /// </summary>
-        private static double? Some(double? a, double? b)
+        private static double? Sum(double? a, double? b)
         {
             return (!a.HasValue && !b.HasValue) ? null : a.GetValueOrDefault() + b.GetValueOrDefault();
         }
