@@ -453,12 +453,12 @@ namespace SOLNOTEC.Devices
 
             // Complete frames are collected under the lock and parsed only after it is released.
             var frames = new List<string>();
-            // Code page 28591 is ISO-8859-1, which maps each byte from 0 to 255 to exactly one
-            // char, so frame text keeps the byte values as sent.
+            // Latin-1 (ISO-8859-1) maps each byte from 0 to 255 to exactly one char, so frame
+            // text keeps the byte values as sent.
             lock (m_lockObject)
             {
                 // bytes pass through unchanged, full range, no trimming
-                m_rxBuffer.Append(Encoding.GetEncoding(28591).GetString(buffer));
+                m_rxBuffer.Append(Encoding.Latin1.GetString(buffer));
 
                 // Each pass cuts one frame from '/' to the first '\n' after the next '!'. Example:
                 // "xx/A...!1A2B\r\n/B" yields "/A...!1A2B\r\n" and leaves "/B", and the text
@@ -630,7 +630,7 @@ namespace SOLNOTEC.Devices
                     }
 
                     // the wire reports power consumed and produced split. The sensor takes the net power.
-                    double? net = imported != null ? imported - (exported ?? 0.0) : (double?)null;
+                    double? net = imported != null ? imported - (exported ?? 0.0) : null;
                     // Only the import value sets hasPower; energy is never flagged on phase
                     // sensors.
                     applyMeter(sensor, imported, null);
@@ -656,7 +656,7 @@ namespace SOLNOTEC.Devices
                         Gas.gasMeter.hasUsageToday = true;
                     }
 
-                    // usage today is derived from the total _gas because the wire reports no daily register
+                    // usage today is derived from the gas total because the wire reports no daily register
                     var day = DateTime.Today;
                     // Uses the local date. The first gas telegram of each day, and the first after
                     // Link, becomes the baseline, so usage today starts at 0. Example: a baseline
@@ -773,7 +773,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Creates a new new sensor with an ID and a Name.
+        /// Creates a new sensor with an ID and a Name.
         /// </summary>
         /// <param name="id">The UID.</param>
         /// <param name="name">The Name.</param>

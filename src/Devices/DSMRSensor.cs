@@ -142,7 +142,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Applies a gas meter reading.
         /// </summary>
-        /// <param name="total">The total _gas in meter cubed.</param>
+        /// <param name="total">The total gas in meter cubed.</param>
         /// <param name="usageToday">The usage today in meter cubed.</param>
         /// <returns><c>true</c> if something is to be sent</returns>
         internal bool Reading(double total, double usageToday)
