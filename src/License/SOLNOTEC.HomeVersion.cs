@@ -106,15 +106,15 @@ namespace SOLNOTEC.License {
             }
         }
 
-        static Match FindMatch(string a) {
+        static Match FindMatch(string reply) {
             onConsole?.Invoke("findMatch");
 
             var m = Match.Empty;
 
             // Tries "CCS" first and uses "CEN" only if that fails; a null reply is matched as
             // empty text and yields a failed match.
-            foreach (var aName in new string[] { "CCS", "CEN" }) {
-                m = Regex.Match(a ?? String.Empty, Regex.Escape(aName) + @" e.g. ((\d+)\.(\d+)\.\d+\.\d+) [a-zA-Z]+");
+            foreach (var prefix in new string[] { "CCS", "CEN" }) {
+                m = Regex.Match(reply ?? String.Empty, Regex.Escape(prefix) + @" e.g. ((\d+)\.(\d+)\.\d+\.\d+) [a-zA-Z]+");
 
                 if (m.Success) {
                     break;

@@ -180,21 +180,21 @@ namespace SOLNOTEC.License {
                 return;
             }
 
-            var aText = false;
+            var result = false;
 
             try {
                 // An exception from alsoOn counts as false and is reported with the source name
                 // "alsoOn".
-                aText = alsoOn?.Invoke() ?? false;
+                result = alsoOn?.Invoke() ?? false;
             } catch (Exception ex) {
                 onException?.Invoke("alsoOn", ex);
             }
 
-            if (aText == _alsoOnState) {
+            if (result == _alsoOnState) {
                 return;
             }
 
-            _alsoOnState = aText;
+            _alsoOnState = result;
 
             Evaluate();
         }
@@ -219,31 +219,31 @@ namespace SOLNOTEC.License {
                 return;
             }
 
-            var aText = false;
+            var on = false;
 
             lock (_lock) {
                 // On when any of the starting state, the alsoOn result, the device flag or the
                 // shared flag is set; a flag not yet created counts as unset.
-                aText = !_atStart && !_alsoOnState && !((_deviceFlag?.isSet ?? false) || (_allFlag?.isSet ?? false)) ? false : true;
+                on = !_atStart && !_alsoOnState && !((_deviceFlag?.isSet ?? false) || (_allFlag?.isSet ?? false)) ? false : true;
 
                 // An unchanged state returns without printing or notifying, so repeated flag
                 // events do not repeat onChanged.
-                if (aText == isOn) {
+                if (on == isOn) {
                     return;
                 }
 
-                CrestronConsole.PrintLine(_module + ": driver v" + driverVersion + " debug switch " + (aText ? "ON" : "off"));
+                CrestronConsole.PrintLine(_module + ": driver v" + driverVersion + " debug switch " + (on ? "ON" : "off"));
 
-                isOn = aText;
+                isOn = on;
 
                 // Switching off leaves the logger running; only Dispose stops it.
-                if (aText) {
+                if (on) {
                     StartLogger();
                 }
             }
 
             // Raised after the lock is released, so the handler runs without _lock held.
-            onChanged?.Invoke(aText);
+            onChanged?.Invoke(on);
         }
 
         /// <summary>Starts the underlying logger and wires its message hook to CrestronConsole output.</summary>
@@ -260,7 +260,7 @@ namespace SOLNOTEC.License {
             onException?.Invoke(name, ex);
         }
 
-        void OnFlagChanged(bool aText) {
+        void OnFlagChanged(bool isSet) {
             Evaluate();
         }
 
